@@ -1,0 +1,123 @@
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using System;
+
+namespace NicoLib {
+    //アラートを取得するライブラリ
+    public class Alert : Nico {
+        /// <summary>
+        /// Watches the alert server for newly started broadcasts and raises getAlertEvent for each
+        /// one on a background thread.
+        /// </summary>
+        Thread alertThread;
+        public bool status { get; private set; }
+        public event AlertHandler getAlertEvent;
+
+        string addr;
+        string port;
+        string thread;
+
+        public Alert() {
+            initialization();
+        }
+
+        public Alert(string mail,string password) : base(mail,password){
+            initialization();
+        }
+
+        private void initialization() {
+            status = false;
+        }
+
+        /// <summary>
+        /// 放送中番組の監視を開始します
+        /// </summary>
+        public bool Start() {
+            // A second Start while already running does nothing and returns false.
+            if (status)
+                return false;
+            var rawdata = HttpPost("http://live.nicovideo.jp/api/getalertinfo");
+            var data = new XmlDocument();
+            // LoadXml throws if HttpPost returned null, so a network failure surfaces here as an
+            // exception.
+            data.LoadXml(rawdata);
+
+            addr = data.SelectSingleNode("getalertstatus/ms/addr").InnerText;
+            port = data.SelectSingleNode("getalertstatus/ms/port").InnerText;
+            thread = data.SelectSingleNode("getalertstatus/ms/thread").InnerText;
+
+            status = true;
+
+            alertThread = new Thread(AlertMain);
+            alertThread.IsBackground = true;
+            alertThread.Start();
+            return true;
+        }
+
+        void AlertMain() {
+            using (var tcp = new TcpClient(addr, int.Parse(port))) {
+                using (var ns = tcp.GetStream()) {
+                    var first = "<thread thread=\"" + thread + "\" version=\"20061206\" res_from=\"-1\" /> ";
+                    var firstbuf = Encoding.UTF8.GetBytes(first);
+                    // The trailing space is overwritten with a NUL byte, which terminates each
+                    // message on this socket.
+                    firstbuf[firstbuf.Length - 1] = 0x00;
+                    ns.Write(firstbuf, 0, firstbuf.Length);
+
+                    bool Waitflag = true;
+                    while (ns.CanRead && Waitflag) {
+                        var readbuf = new byte[500];
+                        var readdata = ns.Read(readbuf, 0, readbuf.Length);
+                        if (readdata == 0)
+                            break;
+
+                        // The whole 500-byte buffer is decoded, not just readdata bytes; the
+                        // unused tail is zeros and is dropped by the split on NUL below.
+                        var str = Encoding.UTF8.GetString(readbuf);
+                        // A message split across two reads arrives as two fragments and is handled
+                        // as two separate pieces.
+                        var pbstr = str.Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
+                        foreach (var s in pbstr) {
+                            if (!s.Contains("chat"))
+                                continue;
+
+                            var s2 = Convenience.RemoveTag(s);
+                            // After tags are stripped, the text is expected to be
+                            // "broadcast,community,user"; fewer fields throw and end the thread.
+                            var nm = s2.Split(',');
+
+                            var alertinfo = new AlertInfo(nm[0], nm[1], nm[2]);
+                            // Throws if no handler is subscribed, which ends the watcher thread.
+                            getAlertEvent(alertinfo);
+                        }
+
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 切断
+        /// </summary>
+        /// <returns></returns>
+        public bool DisConnect() {
+            try {
+                // Throws before Start has been called, because the thread does not exist yet; that
+                // case returns false.
+                alertThread.Abort();
+                status = false;
+                return true;
+            } catch {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// アラートのデリゲートです
+        /// </summary>
+        /// <param name="info">新たにアラートがあった場合に返される値</param>
+        public delegate void AlertHandler(AlertInfo info);
+    }
+}
