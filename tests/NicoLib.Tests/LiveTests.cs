@@ -1,0 +1,39 @@
+using System.Collections.Concurrent;
+using Xunit;
+using static NicoLib.Tests.StandIn;
+
+namespace NicoLib.Tests {
+    public class LiveTests {
+        [Fact]
+        public void PostedCommentReachesAnotherWatcher() {
+            var id = Service.StartBroadcast("co30", "130", "t", "d", "c");
+            Service.Messages.Post(Service.ThreadOf(id), "最初", "", "130", "0");
+            var watcherSeen = new BlockingCollection<Comment>();
+            var posterSeen = new BlockingCollection<Comment>();
+            var watcher = new Live(Mail, Password);
+            var poster = new Live(Mail, Password);
+            watcher.getCommentEvent += watcherSeen.Add;
+            poster.getCommentEvent += posterSeen.Add;
+            Assert.True(watcher.Start(id));
+            Assert.True(poster.Start(id));
+            // The last comment comes as history once each is connected and holds its ticket and post key.
+            Assert.Equal("最初", Next(watcherSeen).text);
+            Next(posterSeen);
+
+            poster.SendComment(new Comment("こんにちは", "184"));
+            var comment = Next(watcherSeen);
+            Assert.Equal(2, comment.no);
+            Assert.Equal("こんにちは", comment.text);
+            Assert.Equal("184", comment.mail);
+            Assert.True(comment.anonymity);
+            Assert.Equal("1", comment.user_id);
+        }
+
+        [Fact]
+        public void StartFailsWhereGetPlayerStatusFails() {
+            var id = Service.StartBroadcast("co31", "131", "t", "d", "c");
+            Assert.False(new Live(Mail, "wrong").Start(id));
+            Assert.False(new Live(Mail, Password).Start("lv999999"));
+        }
+    }
+}
