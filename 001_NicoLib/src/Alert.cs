@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -67,18 +68,26 @@ namespace NicoLib {
                     ns.Write(firstbuf, 0, firstbuf.Length);
 
                     bool Waitflag = true;
+                    var decoder = Encoding.UTF8.GetDecoder();
+                    var rest = "";
                     while (ns.CanRead && Waitflag) {
                         var readbuf = new byte[500];
-                        var readdata = ns.Read(readbuf, 0, readbuf.Length);
+                        int readdata;
+                        try {
+                            readdata = ns.Read(readbuf, 0, readbuf.Length);
+                        } catch (IOException ex) when (ex.InnerException is ThreadAbortException) {
+                            // DisConnect aborted this thread while it waited in Read.
+                            return;
+                        }
                         if (readdata == 0)
                             break;
 
-                        // The whole 500-byte buffer is decoded, not just readdata bytes; the
-                        // unused tail is zeros and is dropped by the split on NUL below.
-                        var str = Encoding.UTF8.GetString(readbuf);
-                        // A message split across two reads arrives as two fragments and is handled
-                        // as two separate pieces.
-                        var pbstr = str.Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
+                        // Only the bytes read are decoded; a message or character cut at the end
+                        // of this read is kept until the rest arrives with its NUL.
+                        var chars = new char[Encoding.UTF8.GetMaxCharCount(readdata)];
+                        var str = rest + new string(chars, 0, decoder.GetChars(readbuf, 0, readdata, chars, 0));
+                        rest = str.Substring(str.LastIndexOf('\0') + 1);
+                        var pbstr = str.Substring(0, str.Length - rest.Length).Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (var s in pbstr) {
                             if (!s.Contains("chat"))
                                 continue;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -99,14 +100,25 @@ namespace NicoLib {
                     ns.Write(firstbuf, 0, firstbuf.Length);
 
                     bool Waitflag = true;
+                    var decoder = Encoding.UTF8.GetDecoder();
+                    var rest = "";
                     while (ns.CanRead && Waitflag) {
                         var readbuf = new byte[500];
-                        var readdata = ns.Read(readbuf, 0, readbuf.Length);
+                        int readdata;
+                        try {
+                            readdata = ns.Read(readbuf, 0, readbuf.Length);
+                        } catch (IOException ex) when (ex.InnerException is ThreadAbortException) {
+                            // DisConnect aborted this thread while it waited in Read.
+                            return;
+                        }
                         if (readdata == 0)
                             break;
 
-                        var str = Encoding.UTF8.GetString(readbuf);
-                        var pbstr = str.Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
+                        // As in Alert, a message or character cut at the end of a read waits for its NUL.
+                        var chars = new char[Encoding.UTF8.GetMaxCharCount(readdata)];
+                        var str = rest + new string(chars, 0, decoder.GetChars(readbuf, 0, readdata, chars, 0));
+                        rest = str.Substring(str.LastIndexOf('\0') + 1);
+                        var pbstr = str.Substring(0, str.Length - rest.Length).Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (var s in pbstr) {
                             CommentCheck(s);
                         }

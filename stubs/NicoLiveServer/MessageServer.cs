@@ -75,7 +75,7 @@ namespace NicoLiveServer {
                 foreach (var watcher in chat.watchers.ToArray()) {
                     try {
                         Send(watcher, message);
-                    } catch (IOException) {
+                    } catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException) {
                         chat.watchers.Remove(watcher);
                     }
                 }

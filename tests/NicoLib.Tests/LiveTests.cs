@@ -5,7 +5,7 @@ using static NicoLib.Tests.StandIn;
 namespace NicoLib.Tests {
     public class LiveTests {
         [Fact]
-        public void PostedCommentReachesAnotherWatcher() {
+        public void PostedCommentReachesAnotherWatcherUntilDisConnect() {
             var id = Service.StartBroadcast("co30", "130", "t", "d", "c");
             Service.Messages.Post(Service.ThreadOf(id), "最初", "", "130", "0");
             var watcherSeen = new BlockingCollection<Comment>();
@@ -27,6 +27,31 @@ namespace NicoLib.Tests {
             Assert.Equal("184", comment.mail);
             Assert.True(comment.anonymity);
             Assert.Equal("1", comment.user_id);
+
+            Assert.True(watcher.DisConnect());
+            Assert.True(poster.DisConnect());
+            Assert.False(watcher.status);
+            Service.Messages.Post(Service.ThreadOf(id), "後", "", "130", "0");
+            Assert.False(watcherSeen.TryTake(out comment, 1000));
+            Assert.Empty(Unhandled);
+        }
+
+        [Fact]
+        public void HistoryOfManyJapaneseCommentsArrivesWhole() {
+            var id = Service.StartBroadcast("co32", "132", "t", "d", "c");
+            for (int i = 1; i <= 12; i++)
+                Service.Messages.Post(Service.ThreadOf(id), "日本語のコメントその" + i, "", "132", "0");
+            var seen = new BlockingCollection<Comment>();
+            var live = new Live(Mail, Password);
+            Assert.False(live.DisConnect());
+            live.getCommentEvent += seen.Add;
+            Assert.True(live.Start(id, 1));
+            for (int i = 1; i <= 12; i++) {
+                var comment = Next(seen);
+                Assert.Equal(i, comment.no);
+                Assert.Equal("日本語のコメントその" + i, comment.text);
+            }
+            live.DisConnect();
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Net;
 using NicoLiveServer;
@@ -11,10 +12,13 @@ namespace NicoLib.Tests {
         public const string Mail = "viewer@mail.example";
         public const string Password = "secret";
         public static readonly LiveService Service = Begin();
+        /// <summary>What ended a thread unhandled; the test host keeps running, where a program would end.</summary>
+        public static readonly ConcurrentQueue<object> Unhandled = new ConcurrentQueue<object>();
 
         static LiveService Begin() {
             var service = new LiveService(0, Mail, Password);
             service.Start();
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) => Unhandled.Enqueue(e.ExceptionObject);
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", service.Port);
             return service;
         }
