@@ -19,7 +19,7 @@ using System.Web;
 namespace NicoLiveServer {
     public class LiveService {
         class Broadcast {
-            public string community, user, title, description, communityName, thread;
+            public string community, title, description, communityName, thread;
         }
 
         public readonly MessageServer Messages = new MessageServer();
@@ -47,18 +47,12 @@ namespace NicoLiveServer {
 
         public void Start() {
             Messages.Start();
-            listener.Start();
-            new Thread(() => {
-                while (true) {
-                    var client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
+            MessageServer.Listen(listener, Serve);
         }
 
         /// <summary>Starts a broadcast with the next lv number and a comment thread, and alerts its start.</summary>
         public string StartBroadcast(string community, string user, string title, string description, string communityName) {
-            var broadcast = new Broadcast { community = community, user = user, title = title, description = description,
+            var broadcast = new Broadcast { community = community, title = title, description = description,
                 communityName = communityName, thread = Messages.CreateThread() };
             int number;
             lock (broadcasts) {

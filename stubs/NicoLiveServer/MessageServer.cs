@@ -27,11 +27,16 @@ namespace NicoLiveServer {
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
         public void Start() {
+            Listen(listener, Serve);
+        }
+
+        /// <summary>Starts the listener and serves each connection on a thread of its own.</summary>
+        public static void Listen(TcpListener listener, Action<TcpClient> serve) {
             listener.Start();
             new Thread(() => {
                 while (true) {
                     var client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    new Thread(() => serve(client)) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
         }
