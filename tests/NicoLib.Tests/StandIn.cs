@@ -11,9 +11,9 @@ namespace NicoLib.Tests {
     static class StandIn {
         public const string Mail = "viewer@mail.example";
         public const string Password = "secret";
-        public static readonly LiveService Service = Begin();
         /// <summary>What ended a thread unhandled; the test host keeps running, where a program would end.</summary>
         public static readonly ConcurrentQueue<object> Unhandled = new ConcurrentQueue<object>();
+        public static readonly LiveService Service = Begin();
 
         static LiveService Begin() {
             var service = new LiveService(0, Mail, Password);
