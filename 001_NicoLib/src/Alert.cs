@@ -41,9 +41,14 @@ namespace NicoLib {
                 return false;
             var rawdata = HttpPost("http://live.nicovideo.jp/api/getalertinfo");
             var data = new XmlDocument();
-            // LoadXml throws if HttpPost returned null, so a network failure surfaces here as an
-            // exception.
-            data.LoadXml(rawdata);
+            // HttpPost returns null on a network failure; that, or a reply that is not XML, is
+            // reported as false.
+            try {
+                data.LoadXml(rawdata);
+            } catch (Exception ex) {
+                Console.WriteLine(ex.Message);
+                return false;
+            }
 
             addr = data.SelectSingleNode("getalertstatus/ms/addr").InnerText;
             port = data.SelectSingleNode("getalertstatus/ms/port").InnerText;
@@ -58,53 +63,59 @@ namespace NicoLib {
         }
 
         void AlertMain() {
-            using (var tcp = new TcpClient(addr, int.Parse(port))) {
-                using (var ns = tcp.GetStream()) {
-                    var first = "<thread thread=\"" + thread + "\" version=\"20061206\" res_from=\"-1\" /> ";
-                    var firstbuf = Encoding.UTF8.GetBytes(first);
-                    // The trailing space is overwritten with a NUL byte, which terminates each
-                    // message on this socket.
-                    firstbuf[firstbuf.Length - 1] = 0x00;
-                    ns.Write(firstbuf, 0, firstbuf.Length);
+            try {
+                using (var tcp = new TcpClient(addr, int.Parse(port))) {
+                    using (var ns = tcp.GetStream()) {
+                        var first = "<thread thread=\"" + thread + "\" version=\"20061206\" res_from=\"-1\" /> ";
+                        var firstbuf = Encoding.UTF8.GetBytes(first);
+                        // The trailing space is overwritten with a NUL byte, which terminates each
+                        // message on this socket.
+                        firstbuf[firstbuf.Length - 1] = 0x00;
+                        ns.Write(firstbuf, 0, firstbuf.Length);
 
-                    bool Waitflag = true;
-                    var decoder = Encoding.UTF8.GetDecoder();
-                    var rest = "";
-                    while (ns.CanRead && Waitflag) {
-                        var readbuf = new byte[500];
-                        int readdata;
-                        try {
-                            readdata = ns.Read(readbuf, 0, readbuf.Length);
-                        } catch (IOException ex) when (ex.InnerException is ThreadAbortException) {
-                            // DisConnect aborted this thread while it waited in Read.
-                            return;
+                        bool Waitflag = true;
+                        var decoder = Encoding.UTF8.GetDecoder();
+                        var rest = "";
+                        while (ns.CanRead && Waitflag) {
+                            var readbuf = new byte[500];
+                            int readdata;
+                            try {
+                                readdata = ns.Read(readbuf, 0, readbuf.Length);
+                            } catch (IOException ex) when (ex.InnerException is ThreadAbortException) {
+                                // DisConnect aborted this thread while it waited in Read.
+                                return;
+                            }
+                            if (readdata == 0)
+                                break;
+
+                            // Only the bytes read are decoded; a message or character cut at the end
+                            // of this read is kept until the rest arrives with its NUL.
+                            var chars = new char[Encoding.UTF8.GetMaxCharCount(readdata)];
+                            var str = rest + new string(chars, 0, decoder.GetChars(readbuf, 0, readdata, chars, 0));
+                            rest = str.Substring(str.LastIndexOf('\0') + 1);
+                            var pbstr = str.Substring(0, str.Length - rest.Length).Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
+                            foreach (var s in pbstr) {
+                                if (!s.Contains("chat"))
+                                    continue;
+
+                                var s2 = Convenience.RemoveTag(s);
+                                // After tags are stripped, the text is expected to be
+                                // "broadcast,community,user"; fewer fields throw and end the thread.
+                                var nm = s2.Split(',');
+
+                                var alertinfo = new AlertInfo(nm[0], nm[1], nm[2]);
+                                getAlertEvent?.Invoke(alertinfo);
+                            }
+
                         }
-                        if (readdata == 0)
-                            break;
-
-                        // Only the bytes read are decoded; a message or character cut at the end
-                        // of this read is kept until the rest arrives with its NUL.
-                        var chars = new char[Encoding.UTF8.GetMaxCharCount(readdata)];
-                        var str = rest + new string(chars, 0, decoder.GetChars(readbuf, 0, readdata, chars, 0));
-                        rest = str.Substring(str.LastIndexOf('\0') + 1);
-                        var pbstr = str.Substring(0, str.Length - rest.Length).Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
-                        foreach (var s in pbstr) {
-                            if (!s.Contains("chat"))
-                                continue;
-
-                            var s2 = Convenience.RemoveTag(s);
-                            // After tags are stripped, the text is expected to be
-                            // "broadcast,community,user"; fewer fields throw and end the thread.
-                            var nm = s2.Split(',');
-
-                            var alertinfo = new AlertInfo(nm[0], nm[1], nm[2]);
-                            // Throws if no handler is subscribed, which ends the watcher thread.
-                            getAlertEvent(alertinfo);
-                        }
-
                     }
                 }
+            } catch (Exception ex) when (ex is IOException || ex is SocketException) {
+                // The server refused or reset the connection.
+                Console.WriteLine(ex.Message);
             }
+            // The watch has ended, so a later Start may begin it again.
+            status = false;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net.Sockets;
+using System.Security;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -74,10 +75,10 @@ namespace NicoLib {
             var value = "v={0}";
             var rawdata = HttpPost(url, value, lvno);
             var data = new XmlDocument();
-            data.LoadXml(rawdata);
-            // A missing node gives a null reference on InnerText, which is caught here and
-            // reported as false.
+            // A null reply (network failure), one that is not XML, or a missing node (a null
+            // reference on InnerText) is caught here and reported as false.
             try {
+                data.LoadXml(rawdata);
                 addr = data.SelectSingleNode("getplayerstatus/ms/addr").InnerText;
                 port = data.SelectSingleNode("getplayerstatus/ms/port").InnerText;
                 thread = data.SelectSingleNode("getplayerstatus/ms/thread").InnerText;
@@ -91,41 +92,48 @@ namespace NicoLib {
         }
 
         void GetCommentMain() {
-            using (var tcp = new TcpClient(addr, int.Parse(port))) {
-                using (var ns = tcp.GetStream()) {
-                    // The NUL that replaces the trailing space ends the request, as in Alert.
-                    var first = "<thread thread=\"" + thread + "\" res_from=\"" + res_from + "\" version=\"20061206\" /> ";
-                    var firstbuf = Encoding.UTF8.GetBytes(first);
-                    firstbuf[firstbuf.Length - 1] = 0x00;
-                    ns.Write(firstbuf, 0, firstbuf.Length);
+            try {
+                using (var tcp = new TcpClient(addr, int.Parse(port))) {
+                    using (var ns = tcp.GetStream()) {
+                        // The NUL that replaces the trailing space ends the request, as in Alert.
+                        var first = "<thread thread=\"" + thread + "\" res_from=\"" + res_from + "\" version=\"20061206\" /> ";
+                        var firstbuf = Encoding.UTF8.GetBytes(first);
+                        firstbuf[firstbuf.Length - 1] = 0x00;
+                        ns.Write(firstbuf, 0, firstbuf.Length);
 
-                    bool Waitflag = true;
-                    var decoder = Encoding.UTF8.GetDecoder();
-                    var rest = "";
-                    while (ns.CanRead && Waitflag) {
-                        var readbuf = new byte[500];
-                        int readdata;
-                        try {
-                            readdata = ns.Read(readbuf, 0, readbuf.Length);
-                        } catch (IOException ex) when (ex.InnerException is ThreadAbortException) {
-                            // DisConnect aborted this thread while it waited in Read.
-                            return;
+                        bool Waitflag = true;
+                        var decoder = Encoding.UTF8.GetDecoder();
+                        var rest = "";
+                        while (ns.CanRead && Waitflag) {
+                            var readbuf = new byte[500];
+                            int readdata;
+                            try {
+                                readdata = ns.Read(readbuf, 0, readbuf.Length);
+                            } catch (IOException ex) when (ex.InnerException is ThreadAbortException) {
+                                // DisConnect aborted this thread while it waited in Read.
+                                return;
+                            }
+                            if (readdata == 0)
+                                break;
+
+                            // As in Alert, a message or character cut at the end of a read waits for its NUL.
+                            var chars = new char[Encoding.UTF8.GetMaxCharCount(readdata)];
+                            var str = rest + new string(chars, 0, decoder.GetChars(readbuf, 0, readdata, chars, 0));
+                            rest = str.Substring(str.LastIndexOf('\0') + 1);
+                            var pbstr = str.Substring(0, str.Length - rest.Length).Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
+                            foreach (var s in pbstr) {
+                                CommentCheck(s);
+                            }
+
                         }
-                        if (readdata == 0)
-                            break;
-
-                        // As in Alert, a message or character cut at the end of a read waits for its NUL.
-                        var chars = new char[Encoding.UTF8.GetMaxCharCount(readdata)];
-                        var str = rest + new string(chars, 0, decoder.GetChars(readbuf, 0, readdata, chars, 0));
-                        rest = str.Substring(str.LastIndexOf('\0') + 1);
-                        var pbstr = str.Substring(0, str.Length - rest.Length).Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
-                        foreach (var s in pbstr) {
-                            CommentCheck(s);
-                        }
-
                     }
                 }
+            } catch (Exception ex) when (ex is IOException || ex is SocketException) {
+                // The server refused or reset the connection.
+                Console.WriteLine(ex.Message);
             }
+            // The watch has ended, so a later Start may begin it again.
+            status = false;
         }
 
         void CommentCheck(string text) {
@@ -134,9 +142,7 @@ namespace NicoLib {
                     var cometdoc = new XmlDocument();
                     cometdoc.LoadXml(text);
                     var comment = new Comment(cometdoc);
-                    // Throws if nothing is subscribed; the catch below only logs it, so reading
-                    // continues.
-                    getCommentEvent(comment);
+                    getCommentEvent?.Invoke(comment);
 
                     // The post key belongs to a block of 100 comments, so it is fetched again each
                     // time a comment number reaches a multiple of 100.
@@ -174,23 +180,28 @@ namespace NicoLib {
 
         void GetPostKey(int no) {
             // Block number is no / 100; for example comment 1234 gives block 12.
-            postKey = HttpPost("http://watch.live.nicovideo.jp/api/getpostkey", "thread={0}&block_no={1}", thread, (no / 100).ToString());
+            var reply = HttpPost("http://watch.live.nicovideo.jp/api/getpostkey", "thread={0}&block_no={1}", thread, (no / 100).ToString());
             // The first 8 characters of the reply are dropped and the rest is kept as the key; a
             // reply shorter than 8 characters throws.
-            postKey = postKey.Substring(8, postKey.Length - 8);
+            postKey = reply.Substring(8, reply.Length - 8);
         }
 
         void SendCommentThread(object obj) {
             Comment comment = (Comment)obj;
-            using (var tcp2 = new TcpClient(addr, int.Parse(port))) {
-                using (var ns2 = tcp2.GetStream()) {
-                    // Index {0} is the text and comes last in the element body; vpos is always
-                    // sent as 0.
-                    string first2 = string.Format("<chat thread=\"{1}\" ticket=\"{2}\" vpos=\"{3}\" postkey=\"{4}\" mail=\"{5}\" user_id=\"{6}\" premium=\"{7}\">{0}</chat> \0 "
-                        , comment.text, thread, ticket, 0, postKey, comment.mail, user_id, is_premium);
-                    var firstbuf2 = Encoding.UTF8.GetBytes(first2);
-                    ns2.Write(firstbuf2, 0, firstbuf2.Length);
+            try {
+                using (var tcp2 = new TcpClient(addr, int.Parse(port))) {
+                    using (var ns2 = tcp2.GetStream()) {
+                        // Index {0} is the text, escaped for XML, and comes last in the element body;
+                        // vpos is always sent as 0.
+                        string first2 = string.Format("<chat thread=\"{1}\" ticket=\"{2}\" vpos=\"{3}\" postkey=\"{4}\" mail=\"{5}\" user_id=\"{6}\" premium=\"{7}\">{0}</chat> \0 "
+                            , SecurityElement.Escape(comment.text), thread, ticket, 0, postKey, comment.mail, user_id, is_premium);
+                        var firstbuf2 = Encoding.UTF8.GetBytes(first2);
+                        ns2.Write(firstbuf2, 0, firstbuf2.Length);
+                    }
                 }
+            } catch (Exception ex) when (ex is IOException || ex is SocketException) {
+                // The server could not be reached; the comment is not sent.
+                Console.WriteLine(ex.Message);
             }
         }
 

@@ -34,11 +34,24 @@ namespace NicoLiveServer {
         public static void Listen(TcpListener listener, Action<TcpClient> serve) {
             listener.Start();
             new Thread(() => {
-                while (true) {
-                    var client = listener.AcceptTcpClient();
-                    new Thread(() => serve(client)) { IsBackground = true }.Start();
+                try {
+                    while (true) {
+                        var client = listener.AcceptTcpClient();
+                        new Thread(() => serve(client)) { IsBackground = true }.Start();
+                    }
+                } catch (SocketException) {
+                    // Stop ended the listener.
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Stops listening and closes every watcher's connection, as a server that goes away.</summary>
+        public void Stop() {
+            listener.Stop();
+            lock (threads)
+                foreach (var chat in threads.Values)
+                    lock (chat)
+                        chat.watchers.ForEach(watcher => watcher.Close());
         }
 
         public string CreateThread() {
