@@ -88,12 +88,7 @@ namespace NicoLib {
                             if (readdata == 0)
                                 break;
 
-                            // Only the bytes read are decoded; a message or character cut at the end
-                            // of this read is kept until the rest arrives with its NUL.
-                            var chars = new char[Encoding.UTF8.GetMaxCharCount(readdata)];
-                            var str = rest + new string(chars, 0, decoder.GetChars(readbuf, 0, readdata, chars, 0));
-                            rest = str.Substring(str.LastIndexOf('\0') + 1);
-                            var pbstr = str.Substring(0, str.Length - rest.Length).Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
+                            var pbstr = Convenience.SplitMessages(decoder, ref rest, readbuf, readdata);
                             foreach (var s in pbstr) {
                                 if (!s.Contains("chat"))
                                     continue;

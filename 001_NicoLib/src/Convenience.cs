@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 
 namespace NicoLib {
@@ -22,6 +23,17 @@ namespace NicoLib {
 
             }
             return result.ToString();
+        }
+
+        /// <summary>
+        /// Decodes only the bytes read and returns the NUL-ended messages among them; a message or
+        /// character cut at the end of this read is kept in rest until the rest arrives with its NUL.
+        /// </summary>
+        internal static string[] SplitMessages(Decoder decoder, ref string rest, byte[] readbuf, int readdata) {
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(readdata)];
+            var str = rest + new string(chars, 0, decoder.GetChars(readbuf, 0, readdata, chars, 0));
+            rest = str.Substring(str.LastIndexOf('\0') + 1);
+            return str.Substring(0, str.Length - rest.Length).Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
         }
     }
 }

@@ -116,11 +116,7 @@ namespace NicoLib {
                             if (readdata == 0)
                                 break;
 
-                            // As in Alert, a message or character cut at the end of a read waits for its NUL.
-                            var chars = new char[Encoding.UTF8.GetMaxCharCount(readdata)];
-                            var str = rest + new string(chars, 0, decoder.GetChars(readbuf, 0, readdata, chars, 0));
-                            rest = str.Substring(str.LastIndexOf('\0') + 1);
-                            var pbstr = str.Substring(0, str.Length - rest.Length).Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
+                            var pbstr = Convenience.SplitMessages(decoder, ref rest, readbuf, readdata);
                             foreach (var s in pbstr) {
                                 CommentCheck(s);
                             }
