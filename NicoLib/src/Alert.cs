@@ -88,17 +88,17 @@ namespace NicoLib {
                             if (readdata == 0)
                                 break;
 
-                            var pbstr = Convenience.SplitMessages(decoder, ref rest, readbuf, readdata);
-                            foreach (var s in pbstr) {
+                            var messages = Convenience.SplitMessages(decoder, ref rest, readbuf, readdata);
+                            foreach (var s in messages) {
                                 if (!s.Contains("chat"))
                                     continue;
 
-                                var s2 = Convenience.RemoveTag(s);
+                                var text = Convenience.RemoveTag(s);
                                 // After tags are stripped, the text is expected to be
                                 // "broadcast,community,user"; fewer fields throw and end the thread.
-                                var nm = s2.Split(',');
+                                var ids = text.Split(',');
 
-                                var alertinfo = new AlertInfo(nm[0], nm[1], nm[2]);
+                                var alertinfo = new AlertInfo(ids[0], ids[1], ids[2]);
                                 getAlertEvent?.Invoke(alertinfo);
                             }
 

@@ -116,8 +116,8 @@ namespace NicoLib {
                             if (readdata == 0)
                                 break;
 
-                            var pbstr = Convenience.SplitMessages(decoder, ref rest, readbuf, readdata);
-                            foreach (var s in pbstr) {
+                            var messages = Convenience.SplitMessages(decoder, ref rest, readbuf, readdata);
+                            foreach (var s in messages) {
                                 CommentCheck(s);
                             }
 
@@ -135,9 +135,9 @@ namespace NicoLib {
         void CommentCheck(string text) {
             if (text.StartsWith("<chat")) {
                 try {
-                    var cometdoc = new XmlDocument();
-                    cometdoc.LoadXml(text);
-                    var comment = new Comment(cometdoc);
+                    var doc = new XmlDocument();
+                    doc.LoadXml(text);
+                    var comment = new Comment(doc);
                     getCommentEvent?.Invoke(comment);
 
                     // The post key belongs to a block of 100 comments, so it is fetched again each
@@ -149,14 +149,14 @@ namespace NicoLib {
                 }
             } else if (text.StartsWith("<thread")) {
                 try {
-                    var cometdoc = new XmlDocument();
-                    cometdoc.LoadXml(text);
+                    var doc = new XmlDocument();
+                    doc.LoadXml(text);
                     // The ticket from the opening thread reply is needed for every comment sent
                     // later.
-                    ticket = cometdoc["thread"].GetAttribute("ticket");
+                    ticket = doc["thread"].GetAttribute("ticket");
                     // The key for the current block is fetched straight away so comments can be
                     // posted before the next multiple of 100 is reached.
-                    GetPostKey(int.Parse(cometdoc["thread"].GetAttribute("last_res")));
+                    GetPostKey(int.Parse(doc["thread"].GetAttribute("last_res")));
                 } catch {
                     Console.WriteLine("error - " + text);
                 }
@@ -185,14 +185,14 @@ namespace NicoLib {
         void SendCommentThread(object obj) {
             Comment comment = (Comment)obj;
             try {
-                using (var tcp2 = new TcpClient(addr, int.Parse(port))) {
-                    using (var ns2 = tcp2.GetStream()) {
+                using (var tcp = new TcpClient(addr, int.Parse(port))) {
+                    using (var ns = tcp.GetStream()) {
                         // Index {0} is the text, escaped for XML, and comes last in the element body;
                         // vpos is always sent as 0.
-                        string first2 = string.Format("<chat thread=\"{1}\" ticket=\"{2}\" vpos=\"{3}\" postkey=\"{4}\" mail=\"{5}\" user_id=\"{6}\" premium=\"{7}\">{0}</chat> \0 "
+                        string chat = string.Format("<chat thread=\"{1}\" ticket=\"{2}\" vpos=\"{3}\" postkey=\"{4}\" mail=\"{5}\" user_id=\"{6}\" premium=\"{7}\">{0}</chat> \0 "
                             , SecurityElement.Escape(comment.text), thread, ticket, 0, postKey, comment.mail, user_id, is_premium);
-                        var firstbuf2 = Encoding.UTF8.GetBytes(first2);
-                        ns2.Write(firstbuf2, 0, firstbuf2.Length);
+                        var chatbuf = Encoding.UTF8.GetBytes(chat);
+                        ns.Write(chatbuf, 0, chatbuf.Length);
                     }
                 }
             } catch (Exception ex) when (ex is IOException || ex is SocketException) {
