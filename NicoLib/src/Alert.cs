@@ -73,10 +73,9 @@ namespace NicoLib {
                         firstbuf[firstbuf.Length - 1] = 0x00;
                         ns.Write(firstbuf, 0, firstbuf.Length);
 
-                        bool Waitflag = true;
                         var decoder = Encoding.UTF8.GetDecoder();
                         var rest = "";
-                        while (ns.CanRead && Waitflag) {
+                        while (ns.CanRead) {
                             var readbuf = new byte[500];
                             int readdata;
                             try {

@@ -180,7 +180,7 @@ namespace NicoLib {
             try {
                 text = data["chat"].InnerText;
                 // Any value other than "1", including a missing attribute, means not anonymous.
-                anonymity = data["chat"].GetAttribute("anonymity") == "1" ? true : false;
+                anonymity = data["chat"].GetAttribute("anonymity") == "1";
                 date = long.Parse(data["chat"].GetAttribute("date"));
                 mail = data["chat"].GetAttribute("mail");
                 no = int.Parse(data["chat"].GetAttribute("no"));

@@ -36,7 +36,7 @@ namespace NicoLibSample
 
 			// Keeps the console process alive until Enter is pressed, so events raised after Start
 			// returns can still be printed.
-			System.Console.ReadLine();
+			Console.ReadLine();
         }
     }
 }
