@@ -7,11 +7,11 @@ using System;
 
 namespace NicoLib {
     //アラートを取得するライブラリ
+    /// <summary>
+    /// Watches the alert server for newly started broadcasts and raises getAlertEvent for each
+    /// one on a background thread.
+    /// </summary>
     public class Alert : Nico {
-        /// <summary>
-        /// Watches the alert server for newly started broadcasts and raises getAlertEvent for each
-        /// one on a background thread.
-        /// </summary>
         Thread alertThread;
         public bool status { get; private set; }
         public event AlertHandler getAlertEvent;

@@ -41,7 +41,8 @@ namespace NicoLib {
             private set {
                 _description = value;
             }
-        } public string requestID {
+        }
+        public string requestID {
             get {
                 if (_requestID == null) {
                     GetMore();
